@@ -1,0 +1,139 @@
+using System;
+using System.IO;
+using System.Security.AccessControl;
+using System.Threading;
+namespace HDAppLauncherUAC
+{
+    public static class Log
+    {
+        public static void WriteErrorLog(string sExceptionName)
+        {
+            try
+            {
+                StreamWriter sw = null;
+                try
+                {
+                    if (Directory.Exists(App.dataPath))
+                    {
+                        if (!Directory.Exists(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer")))
+                        {
+                            Directory.CreateDirectory(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
+                            DirectoryInfo logPathDirInfo = new DirectoryInfo(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
+                            DirectorySecurity logPathDirAccute = Directory.GetAccessControl(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
+                            logPathDirAccute.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
+                            Directory.SetAccessControl(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"), logPathDirAccute);
+                        }
+                    }
+
+                    if (IsReparsePoint(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer")) ||
+                        IsReparsePoint(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer", "HDAppLauncherUACLog.txt")))
+                    {
+                        return;
+                    }
+
+                    if (!System.IO.File.Exists(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer", "HDAppLauncherUACLog.txt")))
+                    {
+
+                        sw = new StreamWriter(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer", "HDAppLauncherUACLog.txt"));
+                    }
+                    else
+                    {
+                        try
+                        {
+                            using (FileStream fs = new FileStream(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer", "HDAppLauncherUACLog.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                            {
+                                // if the size of the log file is more than one meg, then we copy the last half meg
+                                // out and rewrite the file
+                                if (fs != null)
+                                {
+                                    if (fs.Length > 1048576)
+                                    {
+                                        // Half a Meg - Keep the trace small... not sure what acceptable size should
+                                        // be.
+                                        int bufferSz = 1024 * 512;
+                                        using (MemoryStream ms = new MemoryStream(bufferSz))
+                                        {
+                                            fs.Seek(-bufferSz, SeekOrigin.End);
+                                            byte[] buffer = new byte[bufferSz];
+                                            fs.Read(buffer, 0, bufferSz);
+                                            ms.Write(buffer, 0, bufferSz);
+                                            fs.SetLength(0);
+                                            ms.WriteTo(fs);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        catch (Exception) { }
+                        sw = System.IO.File.AppendText(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer", "HDAppLauncherUACLog.txt"));
+                    }
+
+                    sw.WriteLine("Data Time: " + DateTime.Now.ToString("MM-dd-yyyy hh:mm:ss.fff tt") + " --> " + sExceptionName);
+                }
+                catch (Exception) { }
+                if (sw != null)
+                    sw.Close();
+            }
+            catch (Exception) { }
+        }
+
+        private static bool IsReparsePoint(string path)
+        {
+            if (!System.IO.File.Exists(path) && !Directory.Exists(path))
+                return false;
+            return (System.IO.File.GetAttributes(path) & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
+        }
+    }
+    public enum ConnectionProgressStatus
+    {
+        Connecting = 1000,
+        Authenticating,
+        AuthenticationCancelled,
+        AuthenticationSuccess,
+        ConnectionSuccess,
+        WaitingforthePermission,
+        PermissionDenied,
+        PermissionGranted,
+        SetStartTime,
+        ConnectionType,
+        ChatStarted,
+        ChatClosed,
+        FTUStarted,
+        FTUClosed,
+        CodecClosed,
+        ConnectionFlowUpdate,
+        InvalidToken,
+        HostNotReady,
+        BrokerNotReady,
+        FTUErrorLogOffState,
+        SwitchToRegularAsNoSuchHost,
+        PreviousConnectionRequestInProgress,
+        PreviousHostConnectionExits,
+        HostInConnectionStateAsHostOffine,
+        HostConnectionRequestReceived,
+        PreviousFTRequestInProgress,
+        FTInSessiont,
+        PreviousChatRequestInProgress,
+        Codec30TimeOutSwitchToRegular,
+        CodecWebsocketNotReadySwitchToRegular,
+        CodecInvalidTokenErrorSwitchToRegular,
+        SendErrorReportStarted,
+        PreviousErrorReportRequestInProgress,
+        Codecnoerrorreportstoupload,
+        CodecErrorreportsendingfailed,
+        Codecpercentage,
+        Codecuploadpath
+    }
+    public enum CalvaBexPerformanceCommand
+    {
+        ConnectToHost = 1017,
+        ExitApp,
+        ConnectToChat,
+        ConnectToFTU,
+        Restart,
+        RestartSafeMode,
+        CancelConnection,
+        SendErrorReport,
+        CancelFTConnection
+    }
+}
