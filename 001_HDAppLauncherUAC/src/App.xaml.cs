@@ -2,8 +2,38 @@ using System;
 using System.IO;
 using System.Security.AccessControl;
 using System.Threading;
+using System.Diagnostics;
+using System.Windows;
 namespace HDAppLauncherUAC
 {
+    /// <summary>
+    /// The elevated helper: no window; starts the performance viewer as admin and reports its result.
+    /// </summary>
+    public partial class App : Application
+    {
+        public static string dataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Temp";
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            IniFile ini = new IniFile(dataPath + @"\HelpDeskPerformanceViewer\" + @"PerformanceViewer.INI", true);
+            string connectionId = ini.Read("ConnectionID", "Connection_ID");
+            PipeConnectionHelper pipeClient = new PipeConnectionHelper();
+            try
+            {
+                string arguments = "appMode=viewer launchMode=start connectionId=" + connectionId + " systemMode=admin";
+                Log.WriteErrorLog("Launch HelpDeskPerformanceLauncher.exe arguments " + arguments);
+                Process.Start(new ProcessStartInfo(ini.Read("perfpath", "Path") + "HelpDeskPerformanceLauncher.exe", arguments));
+            }
+            catch (Exception ex)
+            {
+                Log.WriteErrorLog("Exception @ Launch HelpDeskPerformanceLauncher.exe [" + ex.ToString() + "]");
+                pipeClient.RaiseEventForSuccessOrFailure(false);
+            }
+            pipeClient.MessageNotify += pipeClient.onMessageRecieved;
+            pipeClient.Start(connectionId);
+        }
+    }
     public static class Log
     {
         public static void WriteErrorLog(string sExceptionName)

@@ -9,11 +9,23 @@ namespace HDAppLauncherUAC
         bool IsPipeThreadExit;
         CancellationTokenSource pipeToken = new CancellationTokenSource();
         NamedPipeClientStream Client;
+        // The launcher's window when the launcher reads the pipe itself; null in the helper.
+        System.Windows.Window owner;
         private const string pipName = "RPC_DEEP_INTEGRATION_PIPE";
         /// <summary>
         /// Getting the Received Message from Codec
         /// </summary>
         public Action<string> MessageNotify { get; set; }
+        public PipeConnectionHelper()
+        {
+        }
+        /// <summary>
+        /// In the launcher: the result is reported to the launcher's own waiter, and the launcher keeps running.
+        /// </summary>
+        public PipeConnectionHelper(System.Windows.Window owner)
+        {
+            this.owner = owner;
+        }
         public void Start(string connectionID)
         {
             IsPipeThreadExit = false;
@@ -251,6 +263,8 @@ namespace HDAppLauncherUAC
             PerfSuccessOrFailWaitEventGlobal.Set();
             Log.WriteErrorLog("HelpDeskPerfSuccessOrFailWaitEvent Set [PerfSuccessOrFailFromUAC value]= " + SuccessOrFail.ToString());
             Thread.Sleep(100);
+            if (owner != null)
+                return;
             Environment.Exit(0);
             System.Windows.Application.Current.Shutdown();
         }
