@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using Timer = System.Timers.Timer;
 using System.Windows.Controls;
+using HDAppLauncherUAC;
 
 namespace AlmeVio
 {

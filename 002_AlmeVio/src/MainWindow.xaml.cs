@@ -9,6 +9,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using HDAppLauncherUAC;
 
 
 namespace AlmeVio
@@ -921,7 +922,7 @@ namespace AlmeVio
             Log.WriteErrorLog("LaunchPerformanceWithOut UAC Initiated ");
             string arguments = @"appMode=" + Enum.GetName(typeof(AppMode), AppMode.viewer) +
                 " launchMode=" + Enum.GetName(typeof(LaunchMode), LaunchMode.start) +
-                " connectionId=" + PerformanceJson.Instance.settingsJson.helpdesksettings.connectionId +
+                " connectionId=" + App.ConnectionID +
                 " systemMode=" + Enum.GetName(typeof(SystemMode), SystemMode.user);
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = PerformanceExtractPath + PerformanceLauncherExeName;
@@ -1247,6 +1248,10 @@ namespace AlmeVio
                                     if (PerfSuccessOrFailFromUAC == "false")
                                     {
                                         IsHelpDeskPerformanceViewerFailed = true;
+                                    }
+                                    else if (PerfSuccessOrFailFromUAC == "true")
+                                    {
+                                        IsPerformanceViewerConnectionSuccess = true;
                                     }
                                 }
                             }

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using Timer = System.Timers.Timer;
+using HDAppLauncherUAC;
 
 
 namespace AlmeVio
