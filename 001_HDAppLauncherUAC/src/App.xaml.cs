@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading;
 using System.Diagnostics;
 using System.Windows;
@@ -50,7 +51,7 @@ namespace HDAppLauncherUAC
                             Directory.CreateDirectory(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
                             DirectoryInfo logPathDirInfo = new DirectoryInfo(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
                             DirectorySecurity logPathDirAccute = Directory.GetAccessControl(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
-                            logPathDirAccute.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
+                            logPathDirAccute.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
                             Directory.SetAccessControl(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"), logPathDirAccute);
                         }
                     }

@@ -6,9 +6,9 @@ namespace HDAppLauncherUAC
 {
     public class PipeConnectionHelper
     {
-        bool IsPipeThreadExit;
+        volatile bool IsPipeThreadExit;
         CancellationTokenSource pipeToken = new CancellationTokenSource();
-        NamedPipeClientStream Client;
+        volatile NamedPipeClientStream Client;
         // The launcher's window when the launcher reads the pipe itself; null in the helper.
         System.Windows.Window owner;
         private const string pipName = "RPC_DEEP_INTEGRATION_PIPE";
@@ -105,7 +105,8 @@ namespace HDAppLauncherUAC
             catch (Exception ex)
             {
                 Log.WriteErrorLog("Exception @ ReadPipe  [" + ex.ToString() + "]");
-                RaiseEventForSuccessOrFailure(false);
+                if (!IsPipeThreadExit)
+                    RaiseEventForSuccessOrFailure(false);
             }
         }
 
@@ -117,6 +118,7 @@ namespace HDAppLauncherUAC
                 if (Client != null)
                 {
                     pipeToken.Cancel();
+                    Client.Close();
                     Client = null;
                 }
             }
