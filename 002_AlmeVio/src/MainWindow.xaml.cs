@@ -162,7 +162,8 @@ namespace AlmeVio
                     {
                         App.RPCInstallationPath = Environment.ExpandEnvironmentVariables("%ProgramW6432%") + "\\HelpDesk Viewer\\";
                     }
-                    App.RPCInstallationPath = programFiles + "\\HelpDesk Viewer\\";
+                    else
+                        App.RPCInstallationPath = programFiles + "\\HelpDesk Viewer\\";
                     if (!Directory.Exists(App.RPCInstallationPath))
                     {
                         App.RPCInstallationPath = programFiles + "\\HelpDesk Viewer\\";
@@ -255,7 +256,7 @@ namespace AlmeVio
                 int Second = Convert.ToInt32(vers[1]);
                 int Third = Convert.ToInt32(vers[2]);
 
-                if (First > 2 && Second > 0 && Third > 0)
+                if (new Version(First, Second, Third) > new Version(2, 0, 0))
                 {
                     return true;
                 }
@@ -595,7 +596,7 @@ namespace AlmeVio
 
                 if (x64OS)
                 {
-                    string subkey64 = @"SOFTWARE\\WOW6432Node\\HelpDesk Viewer";
+                    string subkey64 = @"SOFTWARE\\HelpDesk Viewer";
                     string subkey32 = @"SOFTWARE\\Wow6432Node\\HelpDesk Viewer";
                     using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subkey64))
                     {
@@ -866,6 +867,9 @@ namespace AlmeVio
                 catch (Exception ex)
                 {
                     Log.WriteErrorLog("Exception @ Performance ZipFile ExtractToDirectory into path App.ApplicationPath [" + App.RPCInstallationPath + "]" + Environment.NewLine + ex.StackTrace);
+                    IsHelpDeskPerformanceViewerFailed = true;
+                    EventWaitHandle _event = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\HelpDeskPerfFailedWait");
+                    _event.Set();
                 }
                 Log.WriteErrorLog("App.ApplicationPath [" + App.RPCInstallationPath + "]");
             }
@@ -1128,11 +1132,11 @@ namespace AlmeVio
                             Log.WriteErrorLog("HelpDeskPerfFailedWait: Waiting");
 
                             _eventPerfFailed.WaitOne();
+                            _eventPerfFailed.Reset();
                             if (!IsEventRaised)
                             {
                                 IsEventRaised = true;
                                 Log.WriteErrorLog("HelpDeskPerfFailedWait event Received");
-                                _eventPerfFailed.Reset();
                                 if (IsClassicInstallationSuccess)
                                 {
                                     if (App.HostStatus == "1" || App.HostStatus == "2")

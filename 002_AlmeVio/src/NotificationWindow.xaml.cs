@@ -71,8 +71,7 @@ namespace AlmeVio
         }
 
         /// <summary>
-        /// Unlike the timeout, the close image also closes the launcher window but does not stop
-        /// the timer.
+        /// Like the timeout, the close image closes the launcher window and stops the timer.
         /// </summary>
         private void PopupClose_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -85,6 +84,7 @@ namespace AlmeVio
 
             }
 
+            aTimer.Close();
             this.Close();
         }
     }
