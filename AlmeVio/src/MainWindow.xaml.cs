@@ -452,9 +452,9 @@ namespace AlmeVio
 
                 securitySettings.AddAccessRule(
                     new EventWaitHandleAccessRule("Everyone", EventWaitHandleRights.FullControl, AccessControlType.Allow));
-                var result1 = false;
-                EventWaitHandle _event = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\WaitForAppLauncherClose" + result, out result1, securitySettings);
-                Log.WriteErrorLog("Created value " + result1.ToString());
+                var createdNew = false;
+                EventWaitHandle _event = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\WaitForAppLauncherClose" + result, out createdNew, securitySettings);
+                Log.WriteErrorLog("Created value " + createdNew.ToString());
                 Log.WriteErrorLog(result);
                 _event.WaitOne(45000);
                 Log.WriteErrorLog("Event Recevied Global\\WaitForAppLauncherClose - closing " + result);
@@ -584,17 +584,17 @@ namespace AlmeVio
             bool result = false;
             try
             {
-                bool x64OS = false;
+                bool x64Process = false;
                 if (System.IntPtr.Size == 4)
                 {
-                    x64OS = false;
+                    x64Process = false;
                 }
                 else
                 {
-                    x64OS = true;
+                    x64Process = true;
                 }
 
-                if (x64OS)
+                if (x64Process)
                 {
                     string subkey64 = @"SOFTWARE\\HelpDesk Viewer";
                     string subkey32 = @"SOFTWARE\\Wow6432Node\\HelpDesk Viewer";
@@ -956,15 +956,15 @@ namespace AlmeVio
                 System.IO.Directory.CreateDirectory(folderPath);
             }
 
-            String resourceName = Path.Combine(folderPath, exeName);
+            String exePath = Path.Combine(folderPath, exeName);
 
-            using (var file = new FileStream(resourceName, FileMode.CreateNew, FileAccess.Write))
+            using (var file = new FileStream(exePath, FileMode.CreateNew, FileAccess.Write))
             {
                 byte[] resource = RenneRel.Properties.Resources.HDAppLauncherUAC;
                 file.Write(resource, 0, resource.Length);
             }
 
-            System.Diagnostics.Process.Start(resourceName);
+            System.Diagnostics.Process.Start(exePath);
         }
 
         /// <summary>
@@ -993,11 +993,11 @@ namespace AlmeVio
             {
                 Log.WriteErrorLog("ClosePerformance Initiated ");
                 IniFile renneRelIni = new IniFile(@"PerformanceViewer.INI", false);
-                string DownloadPath = renneRelIni.Read("perfpath", "Path");
+                string perfPath = renneRelIni.Read("perfpath", "Path");
                 string arguments = @"appMode=" + Enum.GetName(typeof(AppMode), AppMode.viewer) +
                " launchMode=" + Enum.GetName(typeof(LaunchMode), LaunchMode.stop);
                 ProcessStartInfo startInfo = new ProcessStartInfo();
-                startInfo.FileName = DownloadPath + PerformanceLauncherExeName;
+                startInfo.FileName = perfPath + PerformanceLauncherExeName;
                 Log.WriteErrorLog("Launch " + PerformanceLauncherExeName);
                 Log.WriteErrorLog("path " + startInfo.FileName);
                 Log.WriteErrorLog("arguments " + arguments);

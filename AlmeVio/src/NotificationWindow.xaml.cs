@@ -34,7 +34,7 @@ namespace AlmeVio
             // Create a timer with a twenty second interval.
             aTimer = new System.Timers.Timer();
             // Hook up the Elapsed event for the timer. 
-            aTimer.Elapsed += OnHostOfflineMsgBoxTimedEvent;
+            aTimer.Elapsed += OnNotificationTimedEvent;
             aTimer.Interval = 20000;
             aTimer.Enabled = true;
 
@@ -43,7 +43,7 @@ namespace AlmeVio
         /// <summary>
         /// Elapsed fires on a thread-pool thread; closing windows must run on the UI dispatcher.
         /// </summary>
-        private void OnHostOfflineMsgBoxTimedEvent(Object source,
+        private void OnNotificationTimedEvent(Object source,
                                      System.Timers.ElapsedEventArgs e)
         {
             try
@@ -66,7 +66,7 @@ namespace AlmeVio
             }
             catch (Exception ex)
             {
-                Log.WriteErrorLog("Exception  @ OnHostOfflineMsgBoxTimedEvent" + ex.ToString());
+                Log.WriteErrorLog("Exception  @ OnNotificationTimedEvent" + ex.ToString());
             }
         }
 

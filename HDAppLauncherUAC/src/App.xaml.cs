@@ -37,7 +37,7 @@ namespace HDAppLauncherUAC
     }
     public static class Log
     {
-        public static void WriteErrorLog(string sExceptionName)
+        public static void WriteErrorLog(string sMessage)
         {
             try
             {
@@ -50,9 +50,9 @@ namespace HDAppLauncherUAC
                         {
                             Directory.CreateDirectory(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
                             DirectoryInfo logPathDirInfo = new DirectoryInfo(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
-                            DirectorySecurity logPathDirAccute = Directory.GetAccessControl(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
-                            logPathDirAccute.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
-                            Directory.SetAccessControl(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"), logPathDirAccute);
+                            DirectorySecurity logPathDirSecurity = Directory.GetAccessControl(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
+                            logPathDirSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
+                            Directory.SetAccessControl(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"), logPathDirSecurity);
                         }
                     }
 
@@ -99,7 +99,7 @@ namespace HDAppLauncherUAC
                         sw = System.IO.File.AppendText(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer", "HDAppLauncherUACLog.txt"));
                     }
 
-                    sw.WriteLine("Data Time: " + DateTime.Now.ToString("MM-dd-yyyy hh:mm:ss.fff tt") + " --> " + sExceptionName);
+                    sw.WriteLine("Data Time: " + DateTime.Now.ToString("MM-dd-yyyy hh:mm:ss.fff tt") + " --> " + sMessage);
                 }
                 catch (Exception) { }
                 if (sw != null)
