@@ -156,7 +156,6 @@ namespace AlmeVio
                 if (string.IsNullOrEmpty(App.RPCInstallationPath.TrimEnd('\\')))
                 {
                     string programFiles = string.Empty;
-                    string rpcviewerversion = string.Empty;
                     programFiles = Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%");
                     if (string.IsNullOrEmpty(programFiles))
                     {
@@ -191,7 +190,7 @@ namespace AlmeVio
         {
             if (Application.Current != null)
             {
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     try
                     {
@@ -234,7 +233,7 @@ namespace AlmeVio
                         }
                     }
 
-                }));
+                });
             }
         }
 
@@ -250,7 +249,7 @@ namespace AlmeVio
             {
                 IniFile RPCComIni = new IniFile(AppDataPath + "RPCSettings.ini", true);
                 Log.WriteErrorLog("IsAppLauncherSupportVersion : Application is Data path [" + AppDataPath + "]");
-                string strAppVersion = RPCComIni.Read("WebProductVersion", "General Settings").ToString();
+                string strAppVersion = RPCComIni.Read("WebProductVersion", "General Settings");
                 string[] vers = strAppVersion.Split('.');
                 int First = Convert.ToInt32(vers[0]);
                 int Second = Convert.ToInt32(vers[1]);
@@ -321,10 +320,9 @@ namespace AlmeVio
                 var filepath = "SOFTWARE" + @"\Microsoft\Windows\CurrentVersion\Uninstall\" + "HelpDesk AppLauncher";
                 string path = string.Empty;
                 string UserFilePath = string.Empty;
-                string DesInfo = string.Empty;
                 string localDataPath = string.Empty;
                 string localDataBinPath = string.Empty;
-                UserFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).ToString() + "\\HelpDesk\\";
+                UserFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\HelpDesk\\";
 
                 if (!Directory.Exists(UserFilePath))
                 {
@@ -465,11 +463,11 @@ namespace AlmeVio
                 catch (Exception)
                 {
                 }
-                Application.Current?.Dispatcher.Invoke((Action)(() =>
+                Application.Current?.Dispatcher.Invoke(() =>
                 {
                     Application.Current.Shutdown();
                     Environment.Exit(0);
-                }));
+                });
             }
             catch (Exception ex)
             {
@@ -774,7 +772,6 @@ namespace AlmeVio
             {
                 try
                 {
-                    IWebProxy m_prox = WebRequest.DefaultWebProxy;
                     WebClient client = new WebClient();
                     Uri DownloadLink = new Uri(PerformanceHelpDeskZipLink);
                     client.DownloadFileCompleted += new AsyncCompletedEventHandler(Client_DownloadPerformanceFileCompleted);
@@ -812,7 +809,7 @@ namespace AlmeVio
             {
                 if (e.Error != null)
                 {
-                    Log.WriteErrorLog("Error while Client_DownloadFileCompleted  [" + e.Error.Message.ToString() + "]" + Environment.NewLine + e.Error.InnerException);
+                    Log.WriteErrorLog("Error while Client_DownloadFileCompleted  [" + e.Error.Message + "]" + Environment.NewLine + e.Error.InnerException);
                     if (sender is WebClient)
                     {
                         ((WebClient)sender).DownloadFileCompleted -= new AsyncCompletedEventHandler(Client_DownloadPerformanceFileCompleted);
@@ -976,11 +973,10 @@ namespace AlmeVio
             {
                 pipeClient.ClosePipe();
             }
-            catch (Exception exc)
+            catch (Exception)
             { }
-            string connectionId = App.ConnectionID;
             pipeClient = new PipeConnectionHelper(this);
-            pipeClient.Start(connectionId);
+            pipeClient.Start(App.ConnectionID);
 
             pipeClient.MessageNotify += pipeClient.onMessageRecieved;
         }
@@ -1155,7 +1151,7 @@ namespace AlmeVio
                                 Log.WriteErrorLog("Event already raised - PFE");
                             }
                         }
-                        catch (ThreadAbortException ex)
+                        catch (ThreadAbortException)
                         {
                             _eventPerfFailed.Close();
                             break;
@@ -1167,7 +1163,7 @@ namespace AlmeVio
                     }
                     break;
                 }
-                catch (ThreadAbortException ex)
+                catch (ThreadAbortException)
                 {
                     break;
                 }
@@ -1210,26 +1206,26 @@ namespace AlmeVio
                                 PerfSuccessOrFailFromUAC = RPCComIni.Read("PerfSuccessOrFailFromUAC", "General Settings");
                                 if (PerfSuccessOrFailFromUAC == "true")
                                 {
-                                    Application.Current.Dispatcher.Invoke((Action)(() =>
+                                    Application.Current.Dispatcher.Invoke(() =>
                                     {
                                         try
                                         {
                                             objMainWindow.Am.Close();
                                         }
-                                        catch (Exception ex)
+                                        catch (Exception)
                                         {
                                         }
-                                    }));
+                                    });
                                 }
                                 if (IsClassicInstallationSuccess)
                                 {
                                     if (PerfSuccessOrFailFromUAC.ToLower() == "true")
                                     {
-                                        Application.Current.Dispatcher.Invoke((Action)(() =>
+                                        Application.Current.Dispatcher.Invoke(() =>
                                         {
                                             Environment.Exit(0);
                                             Application.Current.Shutdown();
-                                        }));
+                                        });
                                     }
                                     else
                                     {
@@ -1264,7 +1260,7 @@ namespace AlmeVio
                                 Log.WriteErrorLog("Event already raised - SOF");
                             }
                         }
-                        catch (ThreadAbortException ex)
+                        catch (ThreadAbortException)
                         {
                             PerformanceSucessOrFailureEvent.Close();
                             break;
@@ -1276,7 +1272,7 @@ namespace AlmeVio
                     }
                     break;
                 }
-                catch (ThreadAbortException ex)
+                catch (ThreadAbortException)
                 {
                     break;
                 }

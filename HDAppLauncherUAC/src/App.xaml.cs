@@ -49,7 +49,6 @@ namespace HDAppLauncherUAC
                         if (!Directory.Exists(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer")))
                         {
                             Directory.CreateDirectory(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
-                            DirectoryInfo logPathDirInfo = new DirectoryInfo(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
                             DirectorySecurity logPathDirSecurity = Directory.GetAccessControl(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"));
                             logPathDirSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
                             Directory.SetAccessControl(System.IO.Path.Combine(App.dataPath, "HelpDesk Viewer"), logPathDirSecurity);
